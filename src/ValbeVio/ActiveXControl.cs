@@ -62,6 +62,25 @@ namespace ValbeVio {
             return controls;
         }
 
+        /// <summary>The control's field for the brewer: type, name, page and rectangle (left, top, width, height).</summary>
+        protected SimpleJSON.JSONObject Field(string Type) {
+            var field = new SimpleJSON.JSONObject();
+            field.Add("Type", Type);
+            field.Add("Name", OLE.Name);
+            field.Add("Page", Page);
+            field.Add("Rectangle", Rectangle());
+            return field;
+        }
+
+        protected SimpleJSON.JSONArray Rectangle() {
+            var rect = new SimpleJSON.JSONArray();
+            rect.Add(Left);
+            rect.Add(Top);
+            rect.Add(Width);
+            rect.Add(Height);
+            return rect;
+        }
+
         public override void Hide() {
             // Hide and Show only toggle whether the control prints; on-screen visibility is left
             // unchanged.

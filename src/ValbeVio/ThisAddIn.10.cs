@@ -49,7 +49,7 @@ namespace ValbeVio
                         // is mapped once, starting with black when no colour has been seen yet.
                         if (Cell.Font.Color != Convert.ToInt64(OldHexColor))
                         {
-                            MapProcessColorHex((int)OldHexColor);
+                            SetCompletedEInvoice((int)OldHexColor);
                             OldHexColor = (XlRgbColor)Cell.Font.Color;
                         }
                     }
@@ -71,7 +71,7 @@ namespace ValbeVio
                                 double Curr = Cell.Characters[pos, Element.Length].Font.Color;
                                 if ((int)Curr != (int)OldHexColor)
                                 {
-                                    MapProcessColorHex((int)OldHexColor);
+                                    SetCompletedEInvoice((int)OldHexColor);
                                     OldHexColor = (XlRgbColor)(int)Curr;
                                 }
                             }
@@ -82,7 +82,7 @@ namespace ValbeVio
             }
 
             // The last run has no later change to trigger it, so it is mapped here.
-            MapProcessColorHex((int)OldHexColor);
+            SetCompletedEInvoice((int)OldHexColor);
         }
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using AddinRibbon;
 using Alvavex.Wrappers.BrewerApi;
-using EnumUtilities;
 using Microsoft.Office.Interop.Excel;
 using Microsoft.Office.Tools.Ribbon;
 using Microsoft.Win32;

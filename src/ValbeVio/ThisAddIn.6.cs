@@ -101,6 +101,7 @@ namespace ValbeVio
                     }
                 }
                 setValuesBeforeExporting(srcFilenames);
+                Controls = FormControl.CollectControls((Excel.Worksheet)Application.Sheets[currentSheetName]);
             }
             catch (COMException exc)
             {

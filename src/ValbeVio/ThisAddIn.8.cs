@@ -21,6 +21,17 @@ namespace ValbeVio
     {
         public partial class EInvoicePaneHelper
         {
+            public bool FirstTime;
+            public bool InvoiceReady;
+            public bool ReportingErrors;
+            public bool WizardError;
+            public bool SelectionResizing;
+            public string InvoicePDFPaths;
+            public EInvoiceFormat Format;
+            public EInvoiceWizard Wizard;
+            public CustomTaskPane Pane;
+            public Excel.Workbook Workbook;
+
             /// <summary>
             /// A fresh window entry starts with no PDF paths and not ready, so the ribbon's invoice
             /// button begins in the not-ready state.
@@ -34,6 +45,8 @@ namespace ValbeVio
 
         public partial class ExportAreaHelper
         {
+            public Excel.Range ExportAreaSelection;
+
             public ExportAreaHelper()
             {
                 // Null means nothing is marked yet; SelectionChange relies on this to start the
@@ -44,6 +57,19 @@ namespace ValbeVio
 
         public class SheetPageSetup
         {
+            public bool centeredH;
+            public bool centeredV;
+            public int zoom;
+            public int fitToPagesWide;
+            public int fitToPagesTall;
+            public XlPaperSize paperSize;
+            public double topMargin;
+            public double leftMargin;
+            public double rightMargin;
+            public double bottomMargin;
+            public double headerMargin;
+            public double footerMargin;
+
             public SheetPageSetup()
             {
 
@@ -52,6 +78,11 @@ namespace ValbeVio
 
         public class FormulaCellCoord
         {
+            public double x;
+            public double y;
+            public double width;
+            public double height;
+
             public FormulaCellCoord()
             {
 
@@ -60,6 +91,11 @@ namespace ValbeVio
 
         public class FlagsHelper
         {
+            public SheetBookMenu selectionToBeConverted;
+            public bool formulaCellsMarkUpChecked;
+            public bool pageBreaksAndPrintAreaCase;
+            public bool sheetAsOnePage;
+
             public FlagsHelper()
             {
 
@@ -68,6 +104,9 @@ namespace ValbeVio
 
         public class FormulasHelper
         {
+            public System.Collections.Generic.List<FormulaHelper> formulasList;
+            public SpecialCell special;
+
             public FormulasHelper()
             {
 
@@ -76,6 +115,10 @@ namespace ValbeVio
 
         public class FormulaHelper
         {
+            public string address;
+            public string formula;
+            public FormulaCellCoord coord;
+
             public FormulaHelper()
             {
 
@@ -84,6 +127,10 @@ namespace ValbeVio
 
         public class SpecialCell
         {
+            public string address;
+            public string backgroundColor;
+            public FormulaCellCoord coord;
+
             public SpecialCell()
             {
 

@@ -1,0 +1,86 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Threading.Tasks;
+using System.Windows.Threading;
+using AddinRibbon;
+using Excel = Microsoft.Office.Interop.Excel;
+
+namespace ValbeVio
+{
+    public partial class ThisAddIn : IAlvavexPdfBrewerAddIn, IExcelAddIn, IEInvoiceAddIn
+    {
+        // The examples endpoint; NavigateToEInvoiceExample appends the query parameters.
+        private const string _EINVOICE_ENDPOINT = "https://updates.pdfvendor.example/pdfbrewer/einvoice.php?";
+
+        private AddinRibbon.Ribbon Ribbon;
+        private CultureInfo Culture;
+        private Dispatcher DispatcherInternal;
+        private Dictionary<int, EInvoicePaneHelper> EInvoicePaneCache;
+        private Dictionary<int, ExportAreaHelper> ExportAreaCache;
+        private Dictionary<int, FlagsHelper> FlagsCache;
+        private Dictionary<int, Dictionary<string, FormulasHelper>> FormulasCache;
+        private Dictionary<string, SheetPageSetup> SheetsPageSetup;
+        private Dictionary<long, List<int>> oldColorMap;
+        private Dictionary<int, EInvoiceItem> ColorMap = new Dictionary<int, EInvoiceItem>();
+        private List<FormControl> Controls;
+        private System.Drawing.Color SelectionEventColor;
+        private System.Drawing.Color MarkedCellColor;
+        private string defaultPrinterName;
+        private string printerDevicesRegistryPath;
+        private int biggestPaperSizeCode;
+        private object missing;
+        private bool FormDesignToggle;
+        private int ActiveWindowHandle;
+        private Excel.DocEvents_SelectionChangeEventHandler SelectionEvent;
+        private Excel.DocEvents_SelectionChangeEventHandler ExportAreaSelectionEvent;
+        private Action CancelSelectionEvent;
+        private Action RibbonEInvoicePaneHandler;
+
+        public Excel.Application ExcelApplication => Application;
+
+        private void ThisAddIn_Startup(object sender, EventArgs e)
+        {
+            Application.WorkbookOpen += Application_WorkbookOpen;
+            Application.NewWorkbook += Application_NewWorkbook;
+            Application.WorkbookOpen += InitWindow;
+            Application.NewWorkbook += InitWindow;
+            foreach (Excel.Workbook wb in Application.Workbooks)
+            {
+                InitWindow(wb);
+            }
+        }
+
+        private void ThisAddIn_Shutdown(object sender, EventArgs e)
+        {
+        }
+
+        /// <summary>A workbook's window gets its flags and, when the settings ask for it, its e-invoice pane.</summary>
+        private void InitWindow(Excel.Workbook Wb)
+        {
+            InitFlags();
+            SetupWindowPanes(Wb);
+        }
+
+        public void ClearExportArea()
+        {
+            ExportAreaCache.Remove(Application.ActiveWindow.Hwnd);
+        }
+
+        /// <summary>The window of an opened example workbook fills Excel's frame.</summary>
+        private void SetupTargetWindow()
+        {
+            Application.ActiveWindow.WindowState = Excel.XlWindowState.xlMaximized;
+        }
+
+        private void OpenEInvoiceWebsite()
+        {
+            System.Diagnostics.Process.Start("https://updates.pdfvendor.example/pdfbrewer/redirect.php?page=einvoiceeamples");
+        }
+
+        /// <summary>Shows or hides an item's row on its sheet of the workbook (the active one when null).</summary>
+        public void SetRowVisibility(Excel.Workbook Wb, string Sheet, int Row, bool Visible)
+        {
+        }
+    }
+}
