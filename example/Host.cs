@@ -201,7 +201,7 @@ namespace ExcelHost
                 {
                     state = "error: " + (e.InnerException ?? e).Message;
                 }
-                if (!shownState.TryGetValue(id, out var old) || old != state) Print($"ribbon {id} {state}");
+                if (state.Length > 0 && (!shownState.TryGetValue(id, out var old) || old != state)) Print($"ribbon {id} {state}");
                 shownState[id] = state;
             }
         }

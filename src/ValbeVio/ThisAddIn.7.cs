@@ -182,6 +182,7 @@ namespace ValbeVio
                 Task.Run(() => {
 
                     DispatcherInternal.Invoke(() => {
+                        SetupEInvoicesPane(Wb);
                     });
 
                 });
