@@ -31,6 +31,7 @@ namespace SimpleJSON
         public static implicit operator JSONNode(string s) => s == null ? null : new JSONString(s);
         public static implicit operator JSONNode(bool b) => new JSONValue(b ? "true" : "false");
         public static implicit operator JSONNode(double d) => new JSONValue(d.ToString("R", CultureInfo.InvariantCulture));
+        public static implicit operator JSONNode(float f) => new JSONValue(f.ToString("R", CultureInfo.InvariantCulture));
         public static implicit operator JSONNode(int i) => new JSONValue(i.ToString(CultureInfo.InvariantCulture));
         public static implicit operator string(JSONNode n) => n?.Value;
 

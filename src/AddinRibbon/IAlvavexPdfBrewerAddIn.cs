@@ -23,6 +23,7 @@ namespace AddinRibbon
         void SelectSheetBookMenu(SheetBookMenu selection);
         SheetBookMenu GetSelectedSheetBookMenu();
         void SetSheetAsOnePage(bool Pressed);
+        void SelectExportArea();
         void ClearExportArea();
         bool ExportAreaBelongsToCurrentSheet();
         void AddFormField(FormField Field);

@@ -60,6 +60,7 @@ namespace AddinRibbon
         public bool GetEnabled(Office.IRibbonControl Control)
         {
             if (Control.Id == "CreateEInvoice") return AddIn.IsInvoiceReady() && !AddIn.IsWizardActive();
+            if (Control.Id == "CreatePdf" && AddIn.GetSelectedSheetBookMenu() == SheetBookMenu.SelectedExportArea) return AddIn.ExportAreaBelongsToCurrentSheet();
             return !AddIn.IsWizardActive();
         }
 
@@ -70,10 +71,11 @@ namespace AddinRibbon
         public void OnCreatePdf(Office.IRibbonControl Control)
         {
             var temp = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            var pdf = AddIn.GetPDF(temp, true);
             var info = new JSONObject();
+            // The source is taken first: the export changes the layout for a while, which unsaves the workbook.
             info.Add("Name", AddIn.GetName());
             info.Add("HybridSource", AddIn.GetHybridSource(temp));
+            var pdf = AddIn.GetPDF(temp, true);
             info.Add("FormulaCellsProperty", AddIn.FormulaCellsProperty());
             AddIn.AddCustomInfo(info);
             using (var job = new AlvavexPdfbrewerApiJob { InputFile = pdf, OutputName = AddIn.GetDstFilename(), JobJson = info.ToString("  ") })
@@ -91,9 +93,7 @@ namespace AddinRibbon
 
         public void OnSheetAsOnePage(Office.IRibbonControl Control, bool Pressed) => AddIn.SetSheetAsOnePage(Pressed);
 
-        public void OnSelectExportArea(Office.IRibbonControl Control)
-        {
-        }
+        public void OnSelectExportArea(Office.IRibbonControl Control) => AddIn.SelectExportArea();
 
         public void OnClearExportArea(Office.IRibbonControl Control) => AddIn.ClearExportArea();
 

@@ -62,6 +62,21 @@ namespace ValbeVio
             SetupWindowPanes(Wb);
         }
 
+        /// <summary>
+        /// Starts marking the export area: the next selection on the active sheet joins the
+        /// window's area (see SelectionChange); a sheet switch aborts it.
+        /// </summary>
+        public void SelectExportArea()
+        {
+            if (!ExportAreaCache.ContainsKey(Application.ActiveWindow.Hwnd))
+            {
+                ExportAreaCache[Application.ActiveWindow.Hwnd] = new ExportAreaHelper();
+            }
+            ExportAreaSelectionEvent = new Excel.DocEvents_SelectionChangeEventHandler(SelectionChange);
+            Application.ActiveSheet.SelectionChange += ExportAreaSelectionEvent;
+            ((Excel.WorkbookEvents_Event)Application.ActiveWorkbook).SheetActivate += AbortPaintingWhenChangeSheet;
+        }
+
         public void ClearExportArea()
         {
             ExportAreaCache.Remove(Application.ActiveWindow.Hwnd);

@@ -72,6 +72,7 @@ namespace ValbeVio
                 }
                 else //there was not already an entry of this sheet. Create a new entry
                 {
+                    formulasOnSheetInfo = new FormulasHelper();
                     formulasOnSheetInfo.formulasList = new List<FormulaHelper>();
                 }
 
