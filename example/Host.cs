@@ -103,7 +103,7 @@ namespace ExcelHost
                 catch (Exception e)
                 {
                     while (e is TargetInvocationException && e.InnerException != null) e = e.InnerException;
-                    Print($"error: {e.GetType().FullName}: {e.Message}");
+                    Print($"error: {e.GetType().FullName}: {e.Message}"); if (Environment.GetEnvironmentVariable("HOST_TRACE") != null) Print(e.ToString());
                 }
                 printed = string.Concat(output.Select(l => l + Environment.NewLine));
             });
@@ -137,6 +137,9 @@ namespace ExcelHost
                 case "click":
                     Click(words[1], words.Length > 2 ? words[2] : null);
                     break;
+                case "pane":
+                    ClickInPane(line.Substring(5));
+                    break;
                 case "show":
                     Show(wb);
                     break;
@@ -151,6 +154,11 @@ namespace ExcelHost
         {
             var control = Control(id);
             var onAction = control.Attribute("onAction").Value;
+            if (control.Attribute("getEnabled") is XAttribute enabled && !(bool)Callback(enabled.Value, new RibbonControl(control)))
+            {
+                Print(id + " is disabled");
+                return;
+            }
             object result;
             switch (control.Name.LocalName)
             {
@@ -168,6 +176,17 @@ namespace ExcelHost
             }
             Print($"{onAction}: {result ?? "done"}");
             if (Ribbon is AddinRibbon.Ribbon ribbon && ribbon.LastOutput != null && id == "CreatePdf") Print("PDF saved: " + ribbon.LastOutput);
+        }
+
+        /// <summary>Clicks the button of the active window's task pane whose text starts so.</summary>
+        private void ClickInPane(string text)
+        {
+            var pane = factory.CustomTaskPanes.Cast<Microsoft.Office.Tools.CustomTaskPane>().First(p => p.Window == Excel.ActiveWindow);
+            var all = new List<System.Windows.Forms.Control> { pane.Control };
+            for (int i = 0; i < all.Count; i++) all.AddRange(all[i].Controls.Cast<System.Windows.Forms.Control>());
+            var button = all.OfType<System.Windows.Forms.Button>().First(b => b.Text.StartsWith(text));
+            button.PerformClick();
+            Print("clicked " + button.Text);
         }
 
         private XElement Control(string id) => customUI.Descendants().First(e => (string)e.Attribute("id") == id && e.Attribute("onAction") != null);

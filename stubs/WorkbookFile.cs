@@ -81,6 +81,7 @@ namespace Microsoft.Office.Interop.Excel
                     var v = sh.PageSetup[key];
                     yield return $"setup {key} {(v is XlPaperSize ? (int)v : v is double d ? d.ToString(CultureInfo.InvariantCulture) : v)}";
                 }
+                if (sh.HiddenRows.Count > 0) yield return "# hidden rows " + string.Join(",", sh.HiddenRows.OrderBy(r => r));
                 foreach (HPageBreak b in sh.HPageBreaks) yield return "break row " + b.Location.get_Address();
                 foreach (VPageBreak b in sh.VPageBreaks) yield return "break column " + b.Location.get_Address();
                 foreach (var c in sh.CellMap.Values.OrderBy(c => c.Row).ThenBy(c => c.Column))

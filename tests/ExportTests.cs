@@ -66,7 +66,7 @@ namespace ValbeVio.Tests
             Assert.False(host.Host.AddIn.ExportAreaBelongsToCurrentSheet());
             output = host.Run("sheet Sheet1", "click ClearExportArea", "click CreatePdf");
             Assert.Contains("ribbon CreatePdf enabled=False", output);
-            Assert.Contains("error: System.NullReferenceException", output);
+            Assert.Contains("CreatePdf is disabled", output);
         }
 
         [Fact]

@@ -10,6 +10,8 @@ namespace AddinRibbon
         public string Sheet { get; set; }
         public int RowNumber { get; set; }
         public bool Visibility { get; set; }
+        /// <summary>The formats that have the item, a comma list, or "all".</summary>
+        public string Formats { get; set; }
         public bool Completed { get; set; }
         public Func<bool> HasChanges { get; set; } = () => false;
     }

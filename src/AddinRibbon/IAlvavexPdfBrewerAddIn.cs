@@ -29,6 +29,10 @@ namespace AddinRibbon
         void AddFormField(FormField Field);
         void ToggleEInvoicePaneView();
         bool GetEInvoicePaneVisibility();
+        void SetEInvoicePaneVisibility(bool State);
+        Dictionary<int, EInvoiceItem> GetEInvoiceItems();
+        void ReportEInvoiceErrors(Action ReAttempt, SimpleJSON.JSONArray Array);
+        void StopEInvoiceWorkflow();
         void SetEInvoicePaneListener(Action Handler);
         EInvoiceFormat GetCurrentEInvoiceFormat();
         void SetCurrentEInvoiceFormat(EInvoiceFormat Format, int Hwnd, string wb, string shName);

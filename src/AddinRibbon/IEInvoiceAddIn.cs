@@ -13,5 +13,7 @@ namespace AddinRibbon
     public interface IEInvoiceAddIn
     {
         void EinvoiceProcessColors(Excel.Worksheet sh, Dictionary<int, EInvoiceItem> ColorMap);
+
+        void PaintItem(Excel.Workbook Wb, Excel.Worksheet Sh, EInvoiceItem Item, int Color, double TotalSum, bool ErrorHit);
     }
 }

@@ -24,8 +24,12 @@ namespace AddinRibbon
         {
             this.Culture = Culture;
             this.AddIn = AddIn;
+            CurrentAddIn = AddIn;
             Manager = new ResourceManager("AddinRibbon.Strings", typeof(Ribbon).Assembly);
         }
+
+        /// <summary>The add-in, for the e-invoice wizard.</summary>
+        public static IAlvavexPdfBrewerAddIn CurrentAddIn { get; private set; }
 
         public CultureInfo Culture { get; }
 
@@ -64,11 +68,14 @@ namespace AddinRibbon
             return !AddIn.IsWizardActive();
         }
 
+        public void OnCreatePdf(Office.IRibbonControl Control) => Export(null);
+
         /// <summary>
         /// Exports the chosen scope to PDF in a new temporary folder and hands it to a brewer job,
-        /// with the job JSON: the source, the formula mark-up and the form fields.
+        /// with the job JSON: the source, the formula mark-up, the form fields and, for an
+        /// e-invoice, its format and items. Returns the errors the job found.
         /// </summary>
-        public void OnCreatePdf(Office.IRibbonControl Control)
+        private JSONArray Export(JSONObject EInvoice)
         {
             var temp = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             var info = new JSONObject();
@@ -78,10 +85,25 @@ namespace AddinRibbon
             var pdf = AddIn.GetPDF(temp, true);
             info.Add("FormulaCellsProperty", AddIn.FormulaCellsProperty());
             AddIn.AddCustomInfo(info);
+            if (EInvoice != null) info.Add("EInvoice", EInvoice);
             using (var job = new AlvavexPdfbrewerApiJob { InputFile = pdf, OutputName = AddIn.GetDstFilename(), JobJson = info.ToString("  ") })
             {
                 LastOutput = job.Run();
+                return job.Errors;
             }
+        }
+
+        /// <summary>The e-invoice: the export with the format and its items; errors come back to the pane with a retry.</summary>
+        public void OnCreateEInvoice(Office.IRibbonControl Control)
+        {
+            var einvoice = new JSONObject();
+            einvoice.Add("Format", AddIn.GetCurrentEInvoiceFormat().ToString());
+            var items = new JSONObject();
+            foreach (var item in AddIn.GetEInvoiceItems().Values) items.Add(item.Name, item.BGR24);
+            einvoice.Add("Items", items);
+            var errors = Export(einvoice);
+            if (errors.Count > 0) AddIn.ReportEInvoiceErrors(() => OnCreateEInvoice(Control), errors);
+            else AddIn.StopEInvoiceWorkflow();
         }
 
         public string GetExportScope(Office.IRibbonControl Control) => AddIn.GetSelectedSheetBookMenu().ToString();
@@ -99,7 +121,11 @@ namespace AddinRibbon
 
         public void OnAddFormField(Office.IRibbonControl Control) => AddIn.AddFormField((FormField)Enum.Parse(typeof(FormField), Control.Tag));
 
-        public void OnEInvoicePane(Office.IRibbonControl Control, bool Pressed) => AddIn.ToggleEInvoicePaneView();
+        public void OnEInvoicePane(Office.IRibbonControl Control, bool Pressed)
+        {
+            if (!Pressed) AddIn.CancelWizard();
+            AddIn.ToggleEInvoicePaneView();
+        }
 
         public bool GetEInvoicePanePressed(Office.IRibbonControl Control) => AddIn.GetEInvoicePaneVisibility();
 
@@ -109,10 +135,6 @@ namespace AddinRibbon
         }
 
         public string GetEInvoiceFormat(Office.IRibbonControl Control) => AddIn.GetCurrentEInvoiceFormat().ToString();
-
-        public void OnCreateEInvoice(Office.IRibbonControl Control)
-        {
-        }
 
         public void OnEInvoiceExample(Office.IRibbonControl Control) => AddIn.NavigateToEInvoiceExample(AddIn.GetCurrentEInvoiceFormat());
 

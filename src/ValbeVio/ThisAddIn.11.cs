@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Threading;
 using AddinRibbon;
@@ -93,9 +94,52 @@ namespace ValbeVio
             System.Diagnostics.Process.Start("https://updates.pdfvendor.example/pdfbrewer/redirect.php?page=einvoiceeamples");
         }
 
-        /// <summary>Shows or hides an item's row on its sheet of the workbook (the active one when null).</summary>
+        /// <summary>Shows or hides an item's row on its sheet of the workbook (the active one when null), where the workbook has that sheet.</summary>
         public void SetRowVisibility(Excel.Workbook Wb, string Sheet, int Row, bool Visible)
         {
+            foreach (Excel.Worksheet sh in (Wb ?? Application.ActiveWorkbook).Worksheets)
+            {
+                if (sh.Name == Sheet) sh.Rows[Row].Hidden = !Visible;
+            }
+        }
+
+        /// <summary>
+        /// Paints the selection in the item's colour, and each next selection on the sheet, until
+        /// CancelSelectionEvent; the cells' earlier colours are kept in oldColorMap, and the items
+        /// found in each painted range are completed. Without an item, only stops painting.
+        /// </summary>
+        public void PaintItem(Excel.Workbook Wb, Excel.Worksheet Sh, EInvoiceItem Item, int Color, double TotalSum, bool ErrorHit)
+        {
+            CancelSelectionEvent?.Invoke();
+            if (Item == null) return;
+            QuickLogger.LogInfo($"Painting {Item.Name} on {Sh.Name} ({TotalSum} items completed, errors shown: {ErrorHit})");
+            SelectionEventColor = System.Drawing.ColorTranslator.FromOle(Color);
+            SelectionEvent = Sel =>
+            {
+                foreach (Excel.Range cell in Sel)
+                {
+                    long key = (long)cell.Row << 32 | (uint)cell.Column;
+                    if (!oldColorMap.ContainsKey(key)) oldColorMap[key] = new List<int>();
+                    oldColorMap[key].Add(Convert.IsDBNull(cell.Font.Color) ? -1 : (int)cell.Font.Color);
+                }
+                Sel.Font.Color = SelectionEventColor;
+                MapElementByHexColor(Sel);
+                SetInvoiceReadinessStatus(ColorMap.Count > 0 && ColorMap.Values.All(i => i.Completed));
+            };
+            Sh.SelectionChange += SelectionEvent;
+            CancelSelectionEvent = () =>
+            {
+                Sh.SelectionChange -= SelectionEvent;
+                SelectionEvent = null;
+                CancelSelectionEvent = null;
+            };
+            SelectionEvent(Application.Selection);
+        }
+
+        /// <summary>The active window's e-invoice items, keyed by colour.</summary>
+        public Dictionary<int, EInvoiceItem> GetEInvoiceItems()
+        {
+            return EInvoicePaneCache.TryGetValue(Application.ActiveWindow.Hwnd, out EInvoicePaneHelper Helper) ? Helper.Wizard.ColorMap : new Dictionary<int, EInvoiceItem>();
         }
     }
 }

@@ -390,7 +390,7 @@ namespace ValbeVio
             if (EInvoicePaneCache.TryGetValue(this.Application.ActiveWindow.Hwnd, out paneHelper) && paneHelper.FirstTime)
             {
                 // Update pane
-                SetCurrentEInvoiceFormat(paneHelper.Format, this.Application.ActiveWindow.Hwnd, this.Application.ActiveWorkbook.Name, this.Application.ActiveSheet.Name);
+                SetCurrentEInvoiceFormat(paneHelper.Format, this.Application.ActiveWindow.Hwnd, this.Application.ActiveWorkbook.Name, (string)this.Application.ActiveSheet.Name);
                 paneHelper.FirstTime = false;
             }
         }

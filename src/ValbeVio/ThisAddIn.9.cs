@@ -20,6 +20,7 @@ namespace ValbeVio
         /// </summary>
         public void EinvoiceProcessColors( Excel.Worksheet sh, Dictionary<int, EInvoiceItem> ColorMap)
         {
+            this.ColorMap = ColorMap;
             // An empty map can never match, so the sheet's COM objects are not touched at all.
             if (ColorMap.Count == 0)
             {

@@ -53,6 +53,8 @@ namespace ValbeVio
             // first use.
             pane.Visible = false;
             pane.Width = 383;
+            pane.VisibleChanged += RelayPaneOpenCommand;
+            wizard.ProgressChanged += SetInvoiceReadinessStatus;
             // The lambda captures the variable, not its current value, so when the event fires it
             // reads whatever handle was last assigned (line 52 or line 58), not the 0 it holds
             // here.
@@ -103,7 +105,7 @@ namespace ValbeVio
                         SetCurrentEInvoiceFormat(Info.Format, 
                                                  Globals.ThisAddIn.Application.ActiveWindow.Hwnd,
                                                  Globals.ThisAddIn.Application.ActiveWorkbook.Name,
-                                                 Globals.ThisAddIn.Application.ActiveSheet.Name);
+                                                 (string)Globals.ThisAddIn.Application.ActiveSheet.Name);
                         Info.FirstTime = false;
                     }
                     catch (InvalidOperationException exx)
