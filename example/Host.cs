@@ -25,6 +25,7 @@ namespace ExcelHost
         private Dispatcher ui;
         private readonly Dictionary<string, string> shownState = new Dictionary<string, string>();
         private readonly List<string> output = new List<string>();
+        private readonly System.Collections.Concurrent.ConcurrentQueue<string> background = new System.Collections.Concurrent.ConcurrentQueue<string>();
         private readonly Microsoft.Office.Tools.Excel.ApplicationFactory factory = new Microsoft.Office.Tools.Excel.ApplicationFactory();
         private XElement customUI;
 
@@ -41,6 +42,12 @@ namespace ExcelHost
             thread.IsBackground = true;
             thread.Start();
             ready.WaitOne();
+            // Where the add-in first reaches a WPF window, in the background too: Mono has no WPF.
+            AppDomain.CurrentDomain.AssemblyResolve += (s, e) =>
+            {
+                if (e.Name.StartsWith("PresentationFramework")) background.Enqueue("WPF window reached: PresentationFramework is not on this machine");
+                return null;
+            };
         }
 
         public Application Excel { get; private set; }
@@ -81,7 +88,13 @@ namespace ExcelHost
             var result = OnUiThread(() => Command(line.Trim(), words));
             // Let work that the add-in started in the background reach the UI thread.
             Thread.Sleep(words[0] == "new" || words[0] == "open" ? 600 : 50);
-            return result + OnUiThread(() => PrintRibbonState(false));
+            return result + OnUiThread(() =>
+            {
+                var reached = new List<string>();
+                while (background.TryDequeue(out var text)) reached.Add(text);
+                reached.Distinct().ToList().ForEach(Print);
+                PrintRibbonState(false);
+            });
         }
 
         public void Stop()

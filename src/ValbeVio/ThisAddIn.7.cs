@@ -334,6 +334,7 @@ namespace ValbeVio
                                     // The entry is keyed by the new window's Hwnd, so pane state
                                     // belongs to that window and not to the workbook.
                                     EInvoicePaneCache[this.Application.ActiveWindow.Hwnd] = EInvoicePaneHelper;
+                                    OpenedHwnd = this.Application.ActiveWindow.Hwnd;
 
                                     SetupTargetWindow();
 
