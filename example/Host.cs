@@ -197,7 +197,12 @@ namespace ExcelHost
             var pane = factory.CustomTaskPanes.Cast<Microsoft.Office.Tools.CustomTaskPane>().First(p => p.Window == Excel.ActiveWindow);
             var all = new List<System.Windows.Forms.Control> { pane.Control };
             for (int i = 0; i < all.Count; i++) all.AddRange(all[i].Controls.Cast<System.Windows.Forms.Control>());
-            var button = all.OfType<System.Windows.Forms.Button>().First(b => b.Text.StartsWith(text));
+            var button = all.OfType<System.Windows.Forms.Button>().FirstOrDefault(b => b.Visible && b.Text.StartsWith(text));
+            if (button == null)
+            {
+                Print("no button " + text + " in the pane");
+                return;
+            }
             button.PerformClick();
             Print("clicked " + button.Text);
         }

@@ -38,7 +38,8 @@ namespace Microsoft.Office.Core
 
         public int this[MsoAppLanguageID Id]
         {
-            get { return ids.TryGetValue(Id, out var lcid) ? lcid : 1033; }
+            // Office's UI language follows the system's unless it is set.
+            get { return ids.TryGetValue(Id, out var lcid) ? lcid : System.Globalization.CultureInfo.CurrentUICulture.LCID; }
             set { ids[Id] = value; }
         }
     }

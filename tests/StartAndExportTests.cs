@@ -25,6 +25,32 @@ namespace ValbeVio.Tests
         }
 
         [Fact]
+        public void TheRibbonComesUpInOfficesUILanguage()
+        {
+            var ui = host.Host.Excel.LanguageSettings;
+            try
+            {
+                ui[Microsoft.Office.Core.MsoAppLanguageID.msoLanguageIDUI] = 1031;
+                var ribbon = (AddinRibbon.Ribbon)host.Host.AddIn.RequestService(typeof(Microsoft.Office.Core.IRibbonExtensibility).GUID);
+                Assert.Equal("PDF erstellen", ribbon.GetLabel(new Control("CreatePdf")));
+                Assert.Equal("E-Rechnungs-Assistent", ribbon.Manager.GetString("EInvoiceWizardTitle", ribbon.Culture));
+            }
+            finally
+            {
+                ui[Microsoft.Office.Core.MsoAppLanguageID.msoLanguageIDUI] = 1033;
+                host.Host.AddIn.RequestService(typeof(Microsoft.Office.Core.IRibbonExtensibility).GUID);
+            }
+        }
+
+        private class Control : Microsoft.Office.Core.IRibbonControl
+        {
+            public Control(string id) { Id = id; }
+            public string Id { get; }
+            public object Context => null;
+            public string Tag => null;
+        }
+
+        [Fact]
         public void CreatePdfExportsTheCurrentSheetAndPutsItsLayoutBack()
         {
             var printer = host.Run("new", "cell A1 Item", "cell B1 Price", "cell B2 3.5", "cell B3 =SUM(B2:B2)", "show").Split('\n')[0];

@@ -55,6 +55,7 @@ namespace ValbeVio
             pane.Width = 383;
             pane.VisibleChanged += RelayPaneOpenCommand;
             wizard.ProgressChanged += SetInvoiceReadinessStatus;
+            pane.VisibleChanged += (sender, e) => { if (pane.Visible) wizard.Scan(); };
             // The lambda captures the variable, not its current value, so when the event fires it
             // reads whatever handle was last assigned (line 52 or line 58), not the 0 it holds
             // here.
