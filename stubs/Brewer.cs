@@ -26,7 +26,6 @@ namespace Alvavex.Wrappers.BrewerApi
         public string InputFile { get; set; }
         public string OutputName { get; set; }
         public string JobJson { get; set; } = "{}";
-        public string OutputFolder { get; set; } = Environment.CurrentDirectory;
 
         /// <summary>What the job found wrong: for each, the Item and a Message.</summary>
         public JSONArray Errors { get; } = new JSONArray();
@@ -36,9 +35,9 @@ namespace Alvavex.Wrappers.BrewerApi
         {
             var job = JSONNode.Parse(JobJson);
             if (job?["EInvoice"] != null) CheckEInvoice((JSONObject)job["EInvoice"]["Items"], job["HybridSource"]);
-            var target = Path.Combine(OutputFolder, OutputName + ".pdf");
+            var target = Path.Combine(Environment.CurrentDirectory, OutputName + ".pdf");
             File.Copy(InputFile, target, true);
-            File.WriteAllText(Path.Combine(OutputFolder, OutputName + ".json"), JobJson);
+            File.WriteAllText(Path.Combine(Environment.CurrentDirectory, OutputName + ".json"), JobJson);
             return target;
         }
 

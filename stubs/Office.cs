@@ -49,7 +49,6 @@ namespace Microsoft.Office.Core
         public string Description { get; set; }
         public string ProgId { get; set; }
         public bool Connect { get; set; }
-        public object Object { get; set; }
     }
 
     public class COMAddIns : IEnumerable

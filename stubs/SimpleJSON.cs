@@ -15,11 +15,9 @@ namespace SimpleJSON
         public virtual int Count => 0;
         public virtual IEnumerable<JSONNode> Children => Enumerable.Empty<JSONNode>();
         public bool IsObject => this is JSONObject;
-        public bool IsArray => this is JSONArray;
         public virtual string Value => ToString();
         public bool AsBool => Value == "true" || (bool.TryParse(Value, out var b) && b);
-        public int AsInt => (int)AsDouble;
-        public double AsDouble => double.TryParse(Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : 0;
+        public int AsInt => double.TryParse(Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? (int)d : 0;
 
         public virtual void Add(string key, JSONNode item) { }
         public virtual void Add(JSONNode item) => Add(null, item);

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Threading.Tasks;
 using System.Windows.Threading;
 using AddinRibbon;
 using Excel = Microsoft.Office.Interop.Excel;
