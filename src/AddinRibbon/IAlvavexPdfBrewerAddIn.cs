@@ -1,25 +1,20 @@
 using System;
 using System.Collections.Generic;
-using System.Resources;
-using System.Windows.Threading;
 
 namespace AddinRibbon
 {
     /// <summary>
-    /// What the ribbon calls on the add-in. No WPF type goes in here: under Mono a class whose
-    /// interface methods name one does not load.
+    /// What the ribbon and the e-invoice wizard call on the add-in. No WPF type goes in here:
+    /// under Mono a class whose interface methods name one does not load.
     /// </summary>
     public interface IAlvavexPdfBrewerAddIn
     {
-        Dispatcher Dispatcher { get; }
         string GetPDF(string TempPath, bool ExportFormFields);
         string GetName();
         string GetDstFilename();
         string GetHybridSource(string TempPath);
         string FormulaCellsProperty();
         void AddCustomInfo(SimpleJSON.JSONObject Node);
-        List<string> GetSheetsList();
-        List<string> GetSelectedSheetsList();
         void SelectSheetBookMenu(SheetBookMenu selection);
         SheetBookMenu GetSelectedSheetBookMenu();
         void SetSheetAsOnePage(bool Pressed);
@@ -41,9 +36,5 @@ namespace AddinRibbon
         void CancelWizard();
         void NavigateToEInvoiceExample(EInvoiceFormat Format);
         void NavigateToEInvoiceDocumentation();
-        bool IsProtectedView();
-        int GetHWND();
-        bool OnlyALVAVEXAddin();
-        bool CheckUACompliance(ResourceManager Manager);
     }
 }
