@@ -53,7 +53,8 @@ namespace AddinRibbon
             Controls.Add(close);
         }
 
-        public EInvoiceFormat Format { get; private set; }
+        /// <summary>The format applied, none before the pane is first shown or a format is chosen.</summary>
+        public EInvoiceFormat? Format { get; private set; }
 
         /// <summary>Every item of every format, keyed by its row.</summary>
         public Dictionary<int, EInvoiceItem> Items { get; } = LoadItems();
@@ -165,7 +166,7 @@ namespace AddinRibbon
         {
             var items = string.Join(", ", ColorMap.Values.Select(i => $"{i.Name} #{i.BGR24 & 0xFF:X2}{i.BGR24 >> 8 & 0xFF:X2}{i.BGR24 >> 16 & 0xFF:X2}{(i.Completed ? " done" : "")}"));
             var errors = errorList.Visible ? "; errors: " + string.Join("; ", errorList.Items.Cast<string>()) + " [" + retry.Text + "]" : "";
-            return $"{Format}: {items}; {ColorMap.Values.Count(i => i.Completed)} / {ColorMap.Count}{errors}";
+            return $"{Format?.ToString() ?? "no format yet"}: {items}; {ColorMap.Values.Count(i => i.Completed)} / {ColorMap.Count}{errors}";
         }
     }
 }
