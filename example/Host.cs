@@ -116,7 +116,7 @@ namespace ExcelHost
                 catch (Exception e)
                 {
                     while (e is TargetInvocationException && e.InnerException != null) e = e.InnerException;
-                    Print($"error: {e.GetType().FullName}: {e.Message}"); if (Environment.GetEnvironmentVariable("HOST_TRACE") != null) Print(e.ToString());
+                    Print($"error: {e.GetType().FullName}: {e.Message}");
                 }
                 printed = string.Concat(output.Select(l => l + Environment.NewLine));
             });

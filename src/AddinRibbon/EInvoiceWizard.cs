@@ -20,9 +20,7 @@ namespace AddinRibbon
     /// </summary>
     public class EInvoiceWizard : UserControl
     {
-        private readonly IntPtr window;
         private readonly ResourceManager manager;
-        private readonly CultureInfo culture;
         private readonly PaintItemCallback paint;
         private readonly Action<Action, Action> screenUpdatingAround;
         private readonly Action<bool> screenUpdating;
@@ -35,9 +33,7 @@ namespace AddinRibbon
         public EInvoiceWizard(IntPtr Window, OfficeApplication Application, Color BackgroundColor, ResourceManager Manager, CultureInfo Culture,
             PaintItemCallback Paint, Action<Action, Action> ScreenUpdatingAround, Action<bool> ScreenUpdating)
         {
-            window = Window;
             manager = Manager;
-            culture = Culture;
             paint = Paint;
             screenUpdatingAround = ScreenUpdatingAround;
             screenUpdating = ScreenUpdating;
