@@ -19,10 +19,11 @@ namespace ValbeVio.Tests
         public void AllSheetsExportsEverySheetWithTheFormulasOfEach()
         {
             var output = host.Run("new", "cell A1 One", "cell B2 =A1", "sheet Sheet2", "cell A1 Two", "cell C3 =A1",
-                "click ExportScope AllSheets", "click CreatePdf", "show");
+                "sheet Sheet3", "cell A1 Three", "click ExportScope AllSheets", "click CreatePdf", "show");
             var pdf = host.Output(Book + ".pdf");
             Assert.Contains("(Sheet1) Tj", pdf);
             Assert.Contains("(C3  =A1) Tj", pdf);
+            Assert.Contains("(Sheet3) Tj", pdf);
             var json = host.Output(Book + ".json");
             Assert.Contains("{\\\"Page\\\":1,\\\"CellPositions\\\":[{\\\"Rectangle\\\":[96,30,48,15],\\\"Formula\\\":\\\"=A1\\\"}]", json);
             Assert.Contains("\\\"MarkedCell\\\":{\\\"Position\\\":[144,45],\\\"Color\\\":\\\"#FAFBFC\\\"}", json);

@@ -66,11 +66,21 @@ namespace ValbeVio.Tests
         }
 
         [Fact]
-        public void CreatePdfOnAnEmptySheetRunsTheErrorPath()
+        public void AFailedExportRunsTheErrorPathAndPutsTheLayoutBack()
         {
-            var output = host.Run("new", "click CreatePdf", "show");
-            Assert.Contains("error:", output);
-            Assert.DoesNotContain("PDF saved", output);
+            var printer = host.Run("new", "show").Split('\n')[0];
+            // An empty sheet, then an export area chosen but not yet selected.
+            foreach (var output in new[] { host.Run("click CreatePdf", "show"),
+                host.Run("cell A1 One", "click ExportScope SelectedExportArea", "click SelectExportArea", "click CreatePdf", "show") })
+            {
+                // The error dialog is reached (WPF, which Mono lacks).
+                Assert.Contains("error: System.", output);
+                Assert.Contains("PresentationFramework", output);
+                Assert.DoesNotContain("PDF saved", output);
+                Assert.Contains(printer, output);
+                Assert.Contains("setup PaperSize 9", output);
+                Assert.DoesNotContain("fill ", output);
+            }
         }
     }
 }

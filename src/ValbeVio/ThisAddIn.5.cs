@@ -17,14 +17,14 @@ namespace ValbeVio
 
     public partial class ThisAddIn : IAlvavexPdfBrewerAddIn, IExcelAddIn, IEInvoiceAddIn
     {
-        public bool CheckIfAnyFormulaOnCurrentSheet()
+        public bool CheckIfAnyFormulaOnCurrentSheet(string sh)
         {
             var result = true;
             try
             {
                 // SpecialCells throws a COMException when the sheet has no formula cells, so a
                 // caught exception means "no formulas" rather than an error.
-                Excel.Range flist = Application.ActiveSheet.Cells.SpecialCells(Excel.XlCellType.xlCellTypeFormulas);
+                Excel.Range flist = Application.Sheets[sh].Cells.SpecialCells(Excel.XlCellType.xlCellTypeFormulas);
             }
             catch (COMException)
             {

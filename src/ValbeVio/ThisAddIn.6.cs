@@ -43,8 +43,7 @@ namespace ValbeVio
             }
 
             // An export area is optional in the cache. If the menu says SelectedExportArea but
-            // nothing is cached, the range stays null and the export step throws a null reference,
-            // which the COMException handlers do not catch.
+            // nothing is cached, the range stays null and the export step fails as a COM error.
             ExportAreaHelper xAreaSelection;
             if (ExportAreaCache.TryGetValue(Application.ActiveWindow.Hwnd, out xAreaSelection))
             {
@@ -86,7 +85,7 @@ namespace ValbeVio
 
                 // The printer is switched before the paper size is chosen, since the available
                 // paper sizes depend on the active printer. The finally block of the last try
-                // restores the previous default.
+                // restores the previous default, as does the catch of a failed step.
                 UseBrewerPrinterIfNotDefault();
 
                 FlagsHelper brewer;
@@ -116,6 +115,7 @@ namespace ValbeVio
                     RibbonUtils.CenterOnOwner(popup, Application.ActiveWindow.Hwnd, Application.ActiveWindow.WindowState == Excel.XlWindowState.xlMaximized);
                     popup.ShowDialog();
                 });
+                reSetPreviousValues(srcFilenames);
                 ClearCaches();
                 throw new InvalidOperationException(Ribbon.Manager.GetString("ExcelExportErrorCellEditing"));
             }
@@ -133,11 +133,9 @@ namespace ValbeVio
                     {
                         if (brewer.pageBreaksAndPrintAreaCase == false)
                         {
-                            // The formula check looks at the active sheet, not at
-                            // currentWorksheetName. With several sheets in the list, the active
-                            // sheet alone decides whether formulas or special cells are marked on
-                            // every sheet.
-                            if (brewer.formulaCellsMarkUpChecked && CheckIfAnyFormulaOnCurrentSheet())
+                            // Each sheet in the list decides for itself whether its formulas or
+                            // only its special cell are marked.
+                            if (brewer.formulaCellsMarkUpChecked && CheckIfAnyFormulaOnCurrentSheet(currentWorksheetName))
                             {
                                 ProcessFormulas(currentWorksheetName);
                             }
@@ -155,6 +153,7 @@ namespace ValbeVio
                 // Excel has selected.
                 if (setExportSelectedWorksheets == SheetBookMenu.SelectedExportArea)
                 {
+                    if (ExportAreaSelection == null) throw new COMException();
                     ExportAreaSelection.ExportAsFixedFormat(Excel.XlFixedFormatType.xlTypePDF, pdfFile, Type.Missing, true, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
                 }
                 else if (setExportSelectedWorksheets == SheetBookMenu.AllSheets)
@@ -172,6 +171,8 @@ namespace ValbeVio
             {
                 QuickLogger.LogError(string.Format("Exception exporting to PDF: {0}", exc));
                 Application.ScreenUpdating = true;
+                // The layout, the marked cells and the printer are put back before the error shows.
+                reSetPreviousValues(srcFilenames);
                 Dispatcher.Invoke(() =>
                 {
                     CustomizedErrorMsgBox popup = new CustomizedErrorMsgBox(Ribbon.Manager.GetString("ExcelExportErrorEmptySheet"));
@@ -187,9 +188,8 @@ namespace ValbeVio
             }
             try
             {
-                // The values changed by setValuesBeforeExporting are put back only after a
-                // successful export. If the export fails, the catch above rethrows before this
-                // point.
+                // The values changed by setValuesBeforeExporting are put back here after a
+                // successful export; a failed one has put them back in its catch above.
                 reSetPreviousValues(srcFilenames);
 
                 // Reselecting the original sheet would collapse a multi-sheet selection, so it is
@@ -273,13 +273,13 @@ namespace ValbeVio
         }
 
         /// <summary>
-        /// A saved workbook is used from its own path. An unsaved one is written to a new GUID
-        /// subfolder, so that parallel exports never collide. IPersistFile.Save with false writes
-        /// the copy without making it the workbook's current file.
+        /// A saved workbook is used from its own path. An unsaved one, or a new one that has no file
+        /// yet, is written to a new GUID subfolder, so that parallel exports never collide.
+        /// IPersistFile.Save with false writes the copy without making it the workbook's current file.
         /// </summary>
         public string GetHybridSource(string TempPath)
         {
-            if (Application.ActiveWorkbook.Saved == true)
+            if (Application.ActiveWorkbook.Saved == true && Path.IsPathRooted(Application.ActiveWorkbook.FullName))
             {
                 return Application.ActiveWorkbook.FullName;
             }
