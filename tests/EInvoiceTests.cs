@@ -18,7 +18,7 @@ namespace ValbeVio.Tests
         private static readonly string[] FiveItems =
         {
             "new", "sheet Invoice", "click EInvoicePane", "cell B3 R-1", "font B3 C00000", "cell B4 2026-12-01", "font B4 00B050",
-            "setup CenterFooter &KC07000Seller Ltd", "cell B7 Buyer Inc, Tax 12", "font B7 7030A0 1 9", "font B7 FFFFFF 10 1", "textbox D9 CC3399 Tax 123"
+            "setup CenterFooter &K0070C0Seller Ltd", "cell B7 Buyer Inc, Tax 12", "font B7 7030A0 1 9", "font B7 FFFFFF 10 1", "textbox D9 CC3399 Tax 123"
         };
 
         [Fact]
@@ -52,6 +52,14 @@ namespace ValbeVio.Tests
             output = host.Run("select B20", "pane Total amount", "show");
             Assert.Contains("ribbon CreateEInvoice enabled=True", output);
             Assert.Contains("font B20 FF6600\n", output.Replace("\r", ""));
+
+            // A word met again later in a cell, and the last colour of a text box, are read where they stand.
+            host.Run("new", "sheet Invoice", "click EInvoicePane", "cell B3 R-10 0", "font B3 C00000 6 1", "textbox D9 000000 Tax 12 2");
+            foreach (Microsoft.Office.Interop.Excel.Shape box in host.Host.Excel.ActiveSheet.Shapes)
+                box.TextFrame.Characters(8, 1).Font.Color = Microsoft.Office.Interop.Excel.WorkbookFile.Ole("CC3399");
+            output = host.Run("click EInvoiceFormat ZUGFeRD21Basic", "show");
+            Assert.Contains($"window {host.Host.Excel.ActiveWindow.Hwnd} visible=True ZUGFeRD21Basic: Invoice number #C00000 done, Invoice date #00B050, "
+                + "Seller #0070C0, Buyer #7030A0, Tax number #CC3399 done", output);
         }
 
         [Fact]
@@ -66,7 +74,7 @@ namespace ValbeVio.Tests
         [Fact]
         public void CreateEInvoiceReportsAnEmptyItemAndRetriesUntilTheWorkflowStops()
         {
-            var output = host.Run(FiveItems.Concat(new[] { "font B20 FF6600", "setup RightFooter &K0066FFTotal", "click EInvoiceFormat ZUGFeRD21Basic", "click CreateEInvoice", "show" }).ToArray());
+            var output = host.Run(FiveItems.Concat(new[] { "font B20 FF6600", "setup RightFooter &KFF6600Total", "click EInvoiceFormat ZUGFeRD21Basic", "click CreateEInvoice", "show" }).ToArray());
             Assert.Contains("errors: Total amount: its cells hold no value [Retry]", output);
             Assert.Contains("ribbon CreatePdf enabled=False", output);
             output = host.Run("cell B20 99.00", "pane Retry", "show");

@@ -36,7 +36,7 @@ namespace ValbeVio
         }
         public void MapElementByHexColor(Range CellsSequence)
         {
-            XlRgbColor OldHexColor = XlRgbColor.rgbBlack;
+            XlRgbColor OldHexColor = (XlRgbColor)(-1);
             foreach (Range Cell in CellsSequence)
             {
                 if (!string.IsNullOrEmpty(Cell.Text))
@@ -46,7 +46,7 @@ namespace ValbeVio
                     if (!Convert.IsDBNull(Cell.Font.Color))
                     {
                         // The colour held before a change is passed on, so each run of one colour
-                        // is mapped once, starting with black when no colour has been seen yet.
+                        // is mapped once; -1 stands for no colour seen yet.
                         if (Cell.Font.Color != Convert.ToInt64(OldHexColor))
                         {
                             SetCompletedEInvoice((int)OldHexColor);
@@ -62,9 +62,8 @@ namespace ValbeVio
                         int pos = 0;
                         foreach (string Element in Arrpartsstr)
                         {
-                            // The search starts at varlen, the summed lengths of earlier parts
-                            // without their separators, so it stays at or before the end of the
-                            // previous part; Characters is 1-based, hence the +1.
+                            // The search starts at varlen, the end of the previous part found;
+                            // Characters is 1-based, hence the +1.
                             pos = Cell.Text.IndexOf(Element, varlen) + 1;
                             if (!Convert.IsDBNull(Cell.Characters[pos, Element.Length].Font.Color))
                             {
@@ -75,7 +74,7 @@ namespace ValbeVio
                                     OldHexColor = (XlRgbColor)(int)Curr;
                                 }
                             }
-                            varlen += Element.Length;
+                            varlen = pos - 1 + Element.Length;
                         }
                     }
                 }

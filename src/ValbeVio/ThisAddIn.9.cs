@@ -45,9 +45,8 @@ namespace ValbeVio
             };
             Action<Excel.Range> RangeProcessColorHex = (CellsSequence) =>
             {
-                // Black is the starting colour, so black is always reported once, at the latest by
-                // the final call after the loop.
-                Excel.XlRgbColor CellColor= Excel.XlRgbColor.rgbBlack;
+                // No colour is held at the start (-1 is none), so only colours found are reported.
+                Excel.XlRgbColor CellColor= (Excel.XlRgbColor)(-1);
                 foreach (Excel.Range Cell in CellsSequence)
                 {
                     if (!String.IsNullOrEmpty(Cell.Text))
@@ -73,8 +72,8 @@ namespace ValbeVio
                             foreach (string Word in Words)
                             {
                                 // Characters is 1-based while IndexOf is 0-based, hence the plus
-                                // one; Index moves forward so repeated words map to later
-                                // positions.
+                                // one; Index moves past each word found, so repeated words map to
+                                // later positions.
                                 Start = Cell.Text.IndexOf(Word, Index) + (1);
                                 if (!Convert.IsDBNull(Cell.Characters[Start, Word.Length].Font.Color))
                                 {
@@ -85,7 +84,7 @@ namespace ValbeVio
                                         CellColor = (Excel.XlRgbColor)(int)temp;
                                     }
                                 }
-                                Index +=  (Word.Length);
+                                Index = Start - 1 + Word.Length;
                             }
                         }
                     }
@@ -123,8 +122,10 @@ namespace ValbeVio
                                         ShapeFontColor1 = (Excel.XlRgbColor)(int)temp;
                                     }
                                 }
-                                Index += (Word.Length);
+                                Index = Start - 1 + Word.Length;
                             }
+                            // The last run of the text box is reported here.
+                            MapProcessColorHex((int)ShapeFontColor1);
                         }
                         else
                         {
@@ -144,8 +145,9 @@ namespace ValbeVio
                 var ColorMatches = Pattern.Matches(sh.PageSetup.LeftHeader);
                 if (ColorMatches.Count == (short)1)
                 {
-                    // Substring(2) drops "&K"; for "&KFF0000" the parsed value is 16711680.
-                    MapProcessColorHex(int.Parse(ColorMatches[0].ToString().Substring(2), NumberStyles.HexNumber));
+                    // Substring(2) drops "&K"; the code is RRGGBB, so "&KFF0000" (red) becomes
+                    // the OLE colour 255, as cells report it.
+                    MapProcessColorHex(System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.FromArgb(int.Parse(ColorMatches[0].ToString().Substring(2), NumberStyles.HexNumber))));
                 }
             }
             if (!String.IsNullOrEmpty(sh.PageSetup.CenterHeader))
@@ -153,7 +155,7 @@ namespace ValbeVio
                 var ColorMatches =  Pattern.Matches(sh.PageSetup.CenterHeader);
                 if (ColorMatches.Count == (short)1)
                 {
-                    MapProcessColorHex(int.Parse(ColorMatches[0].ToString().Substring(2), NumberStyles.HexNumber));
+                    MapProcessColorHex(System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.FromArgb(int.Parse(ColorMatches[0].ToString().Substring(2), NumberStyles.HexNumber))));
                 }
             }
             if (!String.IsNullOrEmpty(sh.PageSetup.RightHeader))
@@ -161,7 +163,7 @@ namespace ValbeVio
                 var ColorMatches = Pattern.Matches(sh.PageSetup.RightHeader);               
                 if (ColorMatches.Count == (short)1)
                 {
-                    MapProcessColorHex(int.Parse(ColorMatches[0].ToString().Substring(2), NumberStyles.HexNumber));
+                    MapProcessColorHex(System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.FromArgb(int.Parse(ColorMatches[0].ToString().Substring(2), NumberStyles.HexNumber))));
                 }
             }
            
@@ -170,7 +172,7 @@ namespace ValbeVio
                 var ColorMatches = Pattern.Matches(sh.PageSetup.LeftFooter);
                 if (ColorMatches.Count == (short)1)
                 {
-                    MapProcessColorHex(int.Parse(ColorMatches[0].ToString().Substring(2), NumberStyles.HexNumber));
+                    MapProcessColorHex(System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.FromArgb(int.Parse(ColorMatches[0].ToString().Substring(2), NumberStyles.HexNumber))));
                 }
             }
 
@@ -179,7 +181,7 @@ namespace ValbeVio
                 var ColorMatches = Pattern.Matches(sh.PageSetup.CenterFooter);
                 if (ColorMatches.Count == (short)1)
                 {
-                    MapProcessColorHex(int.Parse(ColorMatches[0].ToString().Substring(2), NumberStyles.HexNumber));
+                    MapProcessColorHex(System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.FromArgb(int.Parse(ColorMatches[0].ToString().Substring(2), NumberStyles.HexNumber))));
                 }
             }
 
@@ -188,7 +190,7 @@ namespace ValbeVio
                 var ColorMatches = Pattern.Matches(sh.PageSetup.RightFooter);
                 if (ColorMatches.Count == (short)1)
                 {
-                    MapProcessColorHex(int.Parse(ColorMatches[0].ToString().Substring(2), NumberStyles.HexNumber));
+                    MapProcessColorHex(System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.FromArgb(int.Parse(ColorMatches[0].ToString().Substring(2), NumberStyles.HexNumber))));
                 }
             }
             // The last used cell bounds the scan, so only A1 through that cell is read.
