@@ -281,17 +281,19 @@ namespace ValbeVio
                     // already end with '?' or '&' for the query string to be well formed.
                     string RequestUri = string.Format("{0}key={1}&f={2}&os={3}", ENDPOINT, Key, 0, RibbonUtils.GetOSArchitecture());
 
-                    var webClient = new WebClient();
-                    string jsonResponse = webClient.DownloadString(RequestUri);
+                    string jsonResponse;
+                    using (var webClient = new WebClient())
+                        jsonResponse = webClient.DownloadString(RequestUri);
                     dynamic JsonDownloadResponse = SimpleJSON.JSONNode.Parse(jsonResponse);
 
                     if (WebError)
                         throw new Exception("Webrequest error while downloading file from Server", JsonDownloadResponse["ErrorMessage"]);
 
-                    // Shared temp file for all examples
-                    string path = Path.Combine(Environment.GetEnvironmentVariable("TEMP"), "alvavex_example");
+                    // A folder for each example in a shared temp folder, so an example still open in
+                    // Excel does not keep another from being downloaded
+                    string path = Path.Combine(Environment.GetEnvironmentVariable("TEMP"), "alvavex_example", FriendlyName);
 
-                    // The whole folder is replaced on every download, so only the files of the
+                    // The example's folder is replaced on every download, so only the files of the
                     // example just requested are present when the folder is listed below.
                     if (Directory.Exists(path))
                     {
@@ -309,8 +311,8 @@ namespace ValbeVio
                         byte[] CloudStream = Convert.FromBase64String(JsonDownloadResponse["TheCompleteTask"]["Result"]["DownloadContent"]);
                         var tempStream = new MemoryStream(CloudStream);
 
-                        var zip = new ZipArchive(tempStream);
-                        zip.ExtractToDirectory(path);
+                        using (var zip = new ZipArchive(tempStream))
+                            zip.ExtractToDirectory(path);
                     }
 
                     // Every extracted file is opened. Success becomes true as soon as any file
@@ -435,9 +437,8 @@ namespace ValbeVio
         {
             var selection = new List<string>();
             var sheets = this.Application.ActiveWindow.SelectedSheets;
-            // Each selected item is cast to Worksheet, so a selected chart sheet would make the
-            // cast throw.
-            foreach (Microsoft.Office.Interop.Excel.Worksheet sheet in sheets)
+            // Only worksheets are listed; a selected chart sheet has no cells to prepare.
+            foreach (Microsoft.Office.Interop.Excel.Worksheet sheet in sheets.OfType<Microsoft.Office.Interop.Excel.Worksheet>())
             {
                 selection.Add(sheet.Name);
             }

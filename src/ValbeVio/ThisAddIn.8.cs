@@ -305,9 +305,7 @@ namespace ValbeVio
 
         private void ApplicationErrorInvoiceCreation()
         {
-            // This uses the same "ExcelExportErrorCellEditing" resource as
-            // ApplicationErrorCellEditing, so users see the same text for both errors.
-            CustomizedErrorMsgBox customizedError = new CustomizedErrorMsgBox(Ribbon.Manager.GetString("ExcelExportErrorCellEditing"), Ribbon.Manager);
+            CustomizedErrorMsgBox customizedError = new CustomizedErrorMsgBox(Ribbon.Manager.GetString("ExcelEInvoiceErrorInvoiceCreation"), Ribbon.Manager);
             customizedError.CenterOnOwner((IntPtr)Application.ActiveWindow.Hwnd,
                         Application.ActiveWindow.WindowState == Excel.XlWindowState.xlMaximized);
             customizedError.ShowDialog();
