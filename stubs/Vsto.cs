@@ -9,7 +9,7 @@ using Microsoft.Office.Core;
 
 namespace Microsoft.VisualStudio.Tools.Applications.Runtime
 {
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    [AttributeUsage(AttributeTargets.Class)]
     public sealed class StartupObjectAttribute : Attribute
     {
         public StartupObjectAttribute(int index) { }

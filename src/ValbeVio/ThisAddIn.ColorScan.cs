@@ -9,8 +9,6 @@ using System.Globalization;
 
 namespace ValbeVio
 {
-    [Microsoft.VisualStudio.Tools.Applications.Runtime.StartupObject(0)]
-    [System.Security.Permissions.PermissionSet(System.Security.Permissions.SecurityAction.Demand, Name = "FullTrust")]
     public sealed partial class ThisAddIn : Microsoft.Office.Tools.AddInBase, IAlvavexPdfBrewerAddIn, IExcelAddIn, IEInvoiceAddIn
     {
 

@@ -20,8 +20,6 @@ namespace ValbeVio
     using Microsoft.Office.Interop.Excel;
     using Microsoft.Office.Tools.Excel;
 
-    [Microsoft.VisualStudio.Tools.Applications.Runtime.StartupObject(0)]
-    [System.Security.Permissions.PermissionSet(System.Security.Permissions.SecurityAction.Demand, Name = "FullTrust")]
     public sealed partial class ThisAddIn : Microsoft.Office.Tools.AddInBase, IAlvavexPdfBrewerAddIn, IExcelAddIn, IEInvoiceAddIn
     {
         public void AddFormField(FormField Field)

@@ -14,8 +14,6 @@ using System.Windows.Interop;
 
 namespace ValbeVio
 {
-    [Microsoft.VisualStudio.Tools.Applications.Runtime.StartupObject(0)]
-    [System.Security.Permissions.PermissionSet(System.Security.Permissions.SecurityAction.Demand, Name = "FullTrust")]
     public sealed partial class ThisAddIn : AddInBase, IAlvavexPdfBrewerAddIn, IExcelAddIn, IEInvoiceAddIn
     {
         /// <summary>

@@ -13,9 +13,7 @@ using System.Dynamic;
 
 namespace ValbeVio
 {
-    [global::Microsoft.VisualStudio.Tools.Applications.Runtime.StartupObjectAttribute(0)]
-    [global::System.Security.Permissions.PermissionSetAttribute(global::System.Security.Permissions.SecurityAction.Demand, Name="FullTrust")]
-    public sealed partial class ThisAddIn : global::Microsoft.Office.Tools.AddInBase, global::AddinRibbon.IAlvavexPdfBrewerAddIn, global::AddinRibbon.IExcelAddIn, global::AddinRibbon.IEInvoiceAddIn
+    public sealed partial class ThisAddIn : Microsoft.Office.Tools.AddInBase, IAlvavexPdfBrewerAddIn, IExcelAddIn, IEInvoiceAddIn
     {
         /// <summary>
         /// Colours the cell one row below and one column right of the sheet's used data and records
