@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Excel = Microsoft.Office.Interop.Excel;
 using Office = Microsoft.Office.Core;
 using AddinRibbon;
-using ValbeVio;
 using System.Text.RegularExpressions;
 using System.Globalization;
 

@@ -13,7 +13,6 @@ using SimpleJSON;
 namespace ValbeVio
 {
     using Excel = Microsoft.Office.Interop.Excel;
-    using Hiperlink=Microsoft.Office.Interop.Excel.Hyperlink;
 
     public partial class ThisAddIn : IAlvavexPdfBrewerAddIn, IExcelAddIn, IEInvoiceAddIn
     {
