@@ -60,16 +60,16 @@ namespace ValbeVio
             GetHVBreaks(Worksheet, out HB, out VB);
 
             // Repeat for each child class
-            List<ActiveXControl> ALS = ActiveXControl.CollectActiveXControls(
+            List<ActiveXControl> activeXControls = ActiveXControl.CollectActiveXControls(
                 Worksheet,
                 (Range Cell) => { return RangeToPageRelative(Worksheet, Cell, HB, VB); });
 
             // Need to upcast, because there's no such thing as a list of subclasses
             // (at least not at the runtime)
-            List<FormControl> arrs = new List<FormControl>();
+            List<FormControl> controls = new List<FormControl>();
             // Only ActiveX controls are collected, so the result holds nothing else.
-            arrs.AddRange(ALS);
-            return arrs;
+            controls.AddRange(activeXControls);
+            return controls;
         }
 
         // Computes page location as specified in LocationToPageRelative
@@ -83,22 +83,22 @@ namespace ValbeVio
             Result.Page = ComputeCellPage(Cell, HB, VB, out HBreakCount, out VBreakCount);
 
             // How big is a page
-            PaperDimension d = ExcelUtils.PaperDimensions.ContainsKey(Worksheet.PageSetup.PaperSize) ?
+            PaperDimension paper = ExcelUtils.PaperDimensions.ContainsKey(Worksheet.PageSetup.PaperSize) ?
                 ExcelUtils.PaperDimensions[Worksheet.PageSetup.PaperSize] :
                 ExcelUtils.PaperDimensions[XlPaperSize.xlPaperA4];
 
             // Only the breaks before the cell are measured (the loops stop at the counts), so
             // pages after the cell do not change its offset.
             GetGhostMargins(Worksheet, HB, VB, HBreakCount, VBreakCount,
-                d.Width, d.Height, out HGM, out VGM);
+                paper.Width, paper.Height, out HGM, out VGM);
 
             // Add the page margin and the depth in the current page (the cell position
             // less the pages before it), plus the ghost margin
-            Result.Left = (float)(Worksheet.PageSetup.LeftMargin + (Cell.Left - d.Width * VBreakCount) + VGM);
+            Result.Left = (float)(Worksheet.PageSetup.LeftMargin + (Cell.Left - paper.Width * VBreakCount) + VGM);
             // Cell.Top is measured from the top of the sheet. Taking away one page height per
             // break crossed gives the depth within the page; the ghost margin puts back the paper
             // height a page did not use.
-            Result.Top = (float)(Worksheet.PageSetup.TopMargin + (Cell.Top - d.Height * HBreakCount) + HGM);
+            Result.Top = (float)(Worksheet.PageSetup.TopMargin + (Cell.Top - paper.Height * HBreakCount) + HGM);
             // The only feature of a range that needs to be known is where it is on the grid.
 
             return Result;

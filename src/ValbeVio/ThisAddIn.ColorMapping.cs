@@ -13,7 +13,7 @@ namespace ValbeVio
 
         private void ShowCellEditingError()
         {
-            CustomizedErrorMsgBox ErrorBox = new CustomizedErrorMsgBox(Ribbon.Manager.GetString("ExcelEInvoicePaneErrorCellEditing"), (ResourceManager)Ribbon.Manager);
+            CustomizedErrorMsgBox ErrorBox = new CustomizedErrorMsgBox(Ribbon.Manager.GetString("ExcelEInvoicePaneErrorCellEditing"), Ribbon.Manager);
             // The dialog is centred on the active window, taking its maximised state into account.
             RibbonUtils.CenterOnOwner(ErrorBox, (IntPtr)Application.ActiveWindow.Hwnd, Application.ActiveWindow.WindowState == XlWindowState.xlMaximized);
             ErrorBox.ShowDialog();
@@ -55,16 +55,16 @@ namespace ValbeVio
                     }
                     else
                     {
-                        string[] Arrpartsstr =
+                        string[] Parts =
                         Cell.Text.Split(new char[] { '*', '.', '/', '(', ')', '{', '}', '[', ']', ' ', '-', '_' },
                                 StringSplitOptions.RemoveEmptyEntries);
-                        int varlen = 0;
+                        int searchFrom = 0;
                         int pos = 0;
-                        foreach (string Element in Arrpartsstr)
+                        foreach (string Element in Parts)
                         {
-                            // The search starts at varlen, the end of the previous part found;
+                            // The search starts at searchFrom, the end of the previous part found;
                             // Characters is 1-based, hence the +1.
-                            pos = Cell.Text.IndexOf(Element, varlen) + 1;
+                            pos = Cell.Text.IndexOf(Element, searchFrom) + 1;
                             if (!Convert.IsDBNull(Cell.Characters[pos, Element.Length].Font.Color))
                             {
                                 double Curr = Cell.Characters[pos, Element.Length].Font.Color;
@@ -74,7 +74,7 @@ namespace ValbeVio
                                     OldHexColor = (XlRgbColor)(int)Curr;
                                 }
                             }
-                            varlen = pos - 1 + Element.Length;
+                            searchFrom = pos - 1 + Element.Length;
                         }
                     }
                 }

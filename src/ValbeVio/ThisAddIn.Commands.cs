@@ -262,7 +262,7 @@ namespace ValbeVio
             // added without one.
             if (!string.IsNullOrWhiteSpace(Key))
             {
-                var BW = new System.ComponentModel.BackgroundWorker();
+                var worker = new System.ComponentModel.BackgroundWorker();
                 bool Success = false;
                 bool WebError = false;
                 int OpenedHwnd = 0;
@@ -271,13 +271,11 @@ namespace ValbeVio
 
                 // DoWork runs on a worker thread, so every Excel call inside it is sent through
                 // DispatcherInternal to get back onto the thread where the add-in was created.
-                BW.DoWork += (o, e) =>
+                worker.DoWork += (o, e) =>
                 {
-                    string ENDPOINT = _EINVOICE_ENDPOINT;
-
                     // The parameters are appended directly to the endpoint, so the endpoint must
                     // already end with '?' or '&' for the query string to be well formed.
-                    string RequestUri = string.Format("{0}key={1}&f={2}&os={3}", ENDPOINT, Key, 0, RibbonUtils.GetOSArchitecture());
+                    string RequestUri = string.Format("{0}key={1}&f={2}&os={3}", _EINVOICE_ENDPOINT, Key, 0, RibbonUtils.GetOSArchitecture());
 
                     string jsonResponse;
                     using (var webClient = new WebClient())
@@ -321,9 +319,9 @@ namespace ValbeVio
                         {
                             if (File.Exists(strFileName))
                             {
-                                var addin = this.Application.Workbooks.OpenXML(strFileName);
+                                var workbook = this.Application.Workbooks.OpenXML(strFileName);
 
-                                if (addin != null)
+                                if (workbook != null)
                                 {
                                     // Getting the active workbook
                                     OpenedActiveWb = this.Application.ActiveWorkbook;
@@ -352,7 +350,7 @@ namespace ValbeVio
 
                 // The dialog drives the worker and checks Success when it finishes, choosing
                 // between the normal message and the failure message.
-                ProgressDialog dialog = new ProgressDialog(Ribbon.Manager, BW, this.Ribbon.Manager.GetString("AddinDownloadingDemo"), () => Success, null, this.Ribbon.Manager.GetString("AddinDownloadingDemoFail"));
+                ProgressDialog dialog = new ProgressDialog(Ribbon.Manager, worker, this.Ribbon.Manager.GetString("AddinDownloadingDemo"), () => Success, null, this.Ribbon.Manager.GetString("AddinDownloadingDemoFail"));
                 RibbonUtils.CenterOnOwner(dialog, (IntPtr)this.Application.ActiveWindow.Hwnd, this.Application.ActiveWindow.WindowState == XlWindowState.xlMaximized);
                 dialog.ShowDialog();
 
@@ -365,8 +363,6 @@ namespace ValbeVio
                     if (EInvoicePaneCache.TryGetValue(OpenedHwnd, out paneHelper))
                     {
                         paneHelper.FirstTime = false;
-
-                        Task.Run(() => { });
 
                         Ribbon.ActivateTab();
                     }

@@ -86,13 +86,13 @@ namespace ValbeVio
                 // restores the previous default, as does the catch of a failed step.
                 UseBrewerPrinterIfNotDefault();
 
-                FlagsHelper brewer;
+                FlagsHelper windowFlags;
 
-                if (FlagsCache.TryGetValue(Application.ActiveWindow.Hwnd, out brewer))
+                if (FlagsCache.TryGetValue(Application.ActiveWindow.Hwnd, out windowFlags))
                 {
                     // When a sheet already has page breaks or a print area, its layout is left
                     // alone: no paper resize and no cell markup.
-                    if (brewer.pageBreaksAndPrintAreaCase == false)
+                    if (windowFlags.pageBreaksAndPrintAreaCase == false)
                     {
                         SetBiggestPaperSize();
                     }
@@ -126,14 +126,14 @@ namespace ValbeVio
             {
                 foreach (var currentWorksheetName in srcFilenames)
                 {
-                    FlagsHelper brewer;
-                    if (FlagsCache.TryGetValue(Application.ActiveWindow.Hwnd, out brewer))
+                    FlagsHelper windowFlags;
+                    if (FlagsCache.TryGetValue(Application.ActiveWindow.Hwnd, out windowFlags))
                     {
-                        if (brewer.pageBreaksAndPrintAreaCase == false)
+                        if (windowFlags.pageBreaksAndPrintAreaCase == false)
                         {
                             // Each sheet in the list decides for itself whether its formulas or
                             // only its special cell are marked.
-                            if (brewer.formulaCellsMarkUpChecked && CheckIfAnyFormulaOnCurrentSheet(currentWorksheetName))
+                            if (windowFlags.formulaCellsMarkUpChecked && CheckIfAnyFormulaOnCurrentSheet(currentWorksheetName))
                             {
                                 ProcessFormulas(currentWorksheetName);
                             }
@@ -277,7 +277,7 @@ namespace ValbeVio
         /// </summary>
         public string GetHybridSource(string TempPath)
         {
-            if (Application.ActiveWorkbook.Saved == true && Path.IsPathRooted(Application.ActiveWorkbook.FullName))
+            if (Application.ActiveWorkbook.Saved && Path.IsPathRooted(Application.ActiveWorkbook.FullName))
             {
                 return Application.ActiveWorkbook.FullName;
             }

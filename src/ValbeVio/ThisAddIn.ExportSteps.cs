@@ -73,9 +73,9 @@ namespace ValbeVio
                         {
                             // The device value is a comma list whose second field is the port;
                             // with fewer than two fields the port stays empty.
-                            string[] rps = value.ToString().Split(',');
+                            string[] deviceFields = value.ToString().Split(',');
 
-                            if (rps.Length >= 2) printerPort = rps[1];
+                            if (deviceFields.Length >= 2) printerPort = deviceFields[1];
                         }
                         else
                         {

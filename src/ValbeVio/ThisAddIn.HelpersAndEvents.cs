@@ -173,15 +173,15 @@ namespace ValbeVio
         {
             // Entries are keyed by the active window's Hwnd, so each Excel window keeps its own
             // invoice readiness; if the window has no entry, nothing is changed.
-            EInvoicePaneHelper oldData;
+            EInvoicePaneHelper paneHelper;
             // This should never return false
-            if (EInvoicePaneCache.TryGetValue(Application.ActiveWindow.Hwnd, out oldData))
+            if (EInvoicePaneCache.TryGetValue(Application.ActiveWindow.Hwnd, out paneHelper))
             {
                 // Add: we check if there was an update compared to the saved state in the cache
-                if (ProgressCompleted != oldData.InvoiceReady)
+                if (ProgressCompleted != paneHelper.InvoiceReady)
                 {
                     //setting value
-                    oldData.InvoiceReady = ProgressCompleted;
+                    paneHelper.InvoiceReady = ProgressCompleted;
                     //refreshing Excel Ribbon elements
                     Ribbon.InvalidateEInvoiceCreationButton();
                 }
@@ -189,7 +189,7 @@ namespace ValbeVio
                 {
                     // The value is unchanged here, so the ribbon is not invalidated; only a real
                     // change triggers InvalidateEInvoiceCreationButton.
-                    oldData.InvoiceReady = ProgressCompleted;
+                    paneHelper.InvoiceReady = ProgressCompleted;
                 }
             }
         }
@@ -219,20 +219,20 @@ namespace ValbeVio
             if (customVSTOPane != null && Application.ActiveWindow.Hwnd != ActiveWindowHandle)
             {
                 customVSTOPane.Dispose();
-                QuickLogger.LogWarning("A rogue CusotmTaskPane was detected and closed");
+                QuickLogger.LogWarning("A rogue CustomTaskPane was detected and closed");
             }
         }
 
         private void SelectionChange(Excel.Range Sel)
         {
             // We maintain an up-to-date printing area selection, so that we can have a proper styling of the background selection (which aspect is similar to copying a region of cells in Excel)
-            ExportAreaHelper oldData;
+            ExportAreaHelper exportAreaHelper;
             // Each new selection is merged with Union into the stored area; the first selection
             // (null area) is taken as it is. Without an entry for this window the selection is
             // ignored.
-            if (ExportAreaCache.TryGetValue(Application.ActiveWindow.Hwnd, out oldData))
+            if (ExportAreaCache.TryGetValue(Application.ActiveWindow.Hwnd, out exportAreaHelper))
             {
-                oldData.ExportAreaSelection = (oldData.ExportAreaSelection == null) ? Sel : Application.Union(oldData.ExportAreaSelection, Sel);
+                exportAreaHelper.ExportAreaSelection = (exportAreaHelper.ExportAreaSelection == null) ? Sel : Application.Union(exportAreaHelper.ExportAreaSelection, Sel);
                 //www.stackoverflow.com/a/35580358/3411533
                 Application.ActiveSheet.Cells(Sel.Row, Sel.Column).Select();
             }
@@ -264,17 +264,17 @@ namespace ValbeVio
             //shows non-modal Excel Window
             Thread.Sleep(250);
             //working around threads issues
-            Dispatcher.Invoke((System.Action)(() =>
+            Dispatcher.Invoke(() =>
             {
                 NewsWindow newsWindow = new NewsWindow(Ribbon.Manager);
                 //removes Excel palette when all modeless are closed
-                newsWindow.Closing += new CancelEventHandler(Window_Closing);
+                newsWindow.Closing += Window_Closing;
                 //centering
                 newsWindow.CenterOnOwner((IntPtr)Application.ActiveWindow.Hwnd,
                     Application.ActiveWindow.WindowState == Excel.XlWindowState.xlMaximized);
 
                 newsWindow.Show();
-            }));
+            });
         }
 
         /// <summary>
@@ -284,7 +284,7 @@ namespace ValbeVio
         private void NewsWindowInvalidate()
         {
             NewsWindow newsWindow = new NewsWindow(Ribbon.Manager);
-            newsWindow.Closing += new CancelEventHandler(Window_Closing);
+            newsWindow.Closing += Window_Closing;
             newsWindow.CenterOnOwner((IntPtr)Application.ActiveWindow.Hwnd,
                 Application.ActiveWindow.WindowState == Excel.XlWindowState.xlMaximized);
 
