@@ -71,7 +71,7 @@ namespace ValbeVio
                                 // Characters is 1-based while IndexOf is 0-based, hence the plus
                                 // one; Index moves past each word found, so repeated words map to
                                 // later positions.
-                                Start = Cell.Text.IndexOf(Word, Index) + (1);
+                                Start = Cell.Text.IndexOf(Word, Index) + 1;
                                 if (!Convert.IsDBNull(Cell.Characters[Start, Word.Length].Font.Color))
                                 {
                                     double temp = Cell.Characters[Start, Word.Length].Font.Color;
@@ -89,45 +89,45 @@ namespace ValbeVio
                 // Flushes the colour of the last run, which the loop itself never reports.
                 MapProcessColorHex((int)CellColor);
             };
-            Action<Excel.Shapes> ShapenProcessColorHex = (Shapes) =>
+            Action<Excel.Shapes> ShapesProcessColorHex = (Shapes) =>
             {
                 foreach (Excel.Shape OfficeShape in Shapes)
                 {
                     // Only text boxes are read; other shape types are skipped.
                     if (OfficeShape.Type == Office.MsoShapeType.msoTextBox)
                     {
-                        Excel.XlRgbColor ShapeFontColor1 = (Excel.XlRgbColor)OfficeShape.TextFrame.Characters(Type.Missing, Type.Missing).Font.Color;
+                        Excel.XlRgbColor ShapeFontColor = (Excel.XlRgbColor)OfficeShape.TextFrame.Characters(Type.Missing, Type.Missing).Font.Color;
                         // A value outside 0 to 16777215 (0xFFFFFF) is not a single 24-bit colour,
                         // so the text is examined word by word.
-                        if ((int)ShapeFontColor1 > 16777215 || (int)ShapeFontColor1 < 0)
+                        if ((int)ShapeFontColor > 16777215 || (int)ShapeFontColor < 0)
                         {
                             var Symbols = new[] { '*', '.', '/', '(', ')', '{', '}', '[', ']', ' ', '-', '_' };
                             var Words = OfficeShape.TextFrame.Characters(Type.Missing, Type.Missing).Text.Split(Symbols, StringSplitOptions.RemoveEmptyEntries);
-                            var Index = (int)0;
+                            var Index = 0;
                             var Start = 0;
                             foreach (string Word in Words)
                             {
-                                Start = OfficeShape.TextFrame.Characters(Type.Missing, Type.Missing).Text.IndexOf(Word, Index) + (1);
+                                Start = OfficeShape.TextFrame.Characters(Type.Missing, Type.Missing).Text.IndexOf(Word, Index) + 1;
                                 if (!Convert.IsDBNull(OfficeShape.TextFrame.Characters(Start, Word.Length).Font.Color))
                                 {
                                     double temp = OfficeShape.TextFrame.Characters(Start, Word.Length).Font.Color;
                                     // Negative word colours are ignored, keeping only real 24-bit
                                     // values.
-                                    if (temp >= 0 && (int)temp != (int)ShapeFontColor1)
+                                    if (temp >= 0 && (int)temp != (int)ShapeFontColor)
                                     {
-                                        MapProcessColorHex((int)ShapeFontColor1);
-                                        ShapeFontColor1 = (Excel.XlRgbColor)(int)temp;
+                                        MapProcessColorHex((int)ShapeFontColor);
+                                        ShapeFontColor = (Excel.XlRgbColor)(int)temp;
                                     }
                                 }
                                 Index = Start - 1 + Word.Length;
                             }
                             // The last run of the text box is reported here.
-                            MapProcessColorHex((int)ShapeFontColor1);
+                            MapProcessColorHex((int)ShapeFontColor);
                         }
                         else
                         {
                             
-                            MapProcessColorHex((int)ShapeFontColor1);
+                            MapProcessColorHex((int)ShapeFontColor);
                         }
                     }
                 }
@@ -140,7 +140,7 @@ namespace ValbeVio
             if (!String.IsNullOrEmpty(sh.PageSetup.LeftHeader))
             {
                 var ColorMatches = Pattern.Matches(sh.PageSetup.LeftHeader);
-                if (ColorMatches.Count == (short)1)
+                if (ColorMatches.Count == 1)
                 {
                     // Substring(2) drops "&K"; the code is RRGGBB, so "&KFF0000" (red) becomes
                     // the OLE colour 255, as cells report it.
@@ -150,7 +150,7 @@ namespace ValbeVio
             if (!String.IsNullOrEmpty(sh.PageSetup.CenterHeader))
             {
                 var ColorMatches =  Pattern.Matches(sh.PageSetup.CenterHeader);
-                if (ColorMatches.Count == (short)1)
+                if (ColorMatches.Count == 1)
                 {
                     MapProcessColorHex(System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.FromArgb(int.Parse(ColorMatches[0].ToString().Substring(2), NumberStyles.HexNumber))));
                 }
@@ -158,7 +158,7 @@ namespace ValbeVio
             if (!String.IsNullOrEmpty(sh.PageSetup.RightHeader))
             {
                 var ColorMatches = Pattern.Matches(sh.PageSetup.RightHeader);               
-                if (ColorMatches.Count == (short)1)
+                if (ColorMatches.Count == 1)
                 {
                     MapProcessColorHex(System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.FromArgb(int.Parse(ColorMatches[0].ToString().Substring(2), NumberStyles.HexNumber))));
                 }
@@ -167,7 +167,7 @@ namespace ValbeVio
             if (!String.IsNullOrEmpty(sh.PageSetup.LeftFooter))
             {
                 var ColorMatches = Pattern.Matches(sh.PageSetup.LeftFooter);
-                if (ColorMatches.Count == (short)1)
+                if (ColorMatches.Count == 1)
                 {
                     MapProcessColorHex(System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.FromArgb(int.Parse(ColorMatches[0].ToString().Substring(2), NumberStyles.HexNumber))));
                 }
@@ -176,7 +176,7 @@ namespace ValbeVio
             if (!String.IsNullOrEmpty(sh.PageSetup.CenterFooter))
             {
                 var ColorMatches = Pattern.Matches(sh.PageSetup.CenterFooter);
-                if (ColorMatches.Count == (short)1)
+                if (ColorMatches.Count == 1)
                 {
                     MapProcessColorHex(System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.FromArgb(int.Parse(ColorMatches[0].ToString().Substring(2), NumberStyles.HexNumber))));
                 }
@@ -185,7 +185,7 @@ namespace ValbeVio
             if (!String.IsNullOrEmpty(sh.PageSetup.RightFooter))
             {
                 var ColorMatches = Pattern.Matches(sh.PageSetup.RightFooter);
-                if (ColorMatches.Count == (short)1)
+                if (ColorMatches.Count == 1)
                 {
                     MapProcessColorHex(System.Drawing.ColorTranslator.ToOle(System.Drawing.Color.FromArgb(int.Parse(ColorMatches[0].ToString().Substring(2), NumberStyles.HexNumber))));
                 }
@@ -195,7 +195,7 @@ namespace ValbeVio
             );
             Excel.Range _Range = sh.Range["A1", _LastCell];
             RangeProcessColorHex(_Range);
-            ShapenProcessColorHex(sh.Shapes);
+            ShapesProcessColorHex(sh.Shapes);
         }
     }
 }

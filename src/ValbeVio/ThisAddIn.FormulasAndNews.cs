@@ -23,7 +23,7 @@ namespace ValbeVio
             {
                 // SpecialCells throws a COMException when the sheet has no formula cells, so a
                 // caught exception means "no formulas" rather than an error.
-                Excel.Range flist = Application.Sheets[sh].Cells.SpecialCells(Excel.XlCellType.xlCellTypeFormulas);
+                Application.Sheets[sh].Cells.SpecialCells(Excel.XlCellType.xlCellTypeFormulas);
             }
             catch (COMException)
             {
@@ -194,17 +194,17 @@ namespace ValbeVio
 
                     sheetInfo.Add("Margins", marginsInfo);
 
-                    var maked = new JSONObject();
+                    var marked = new JSONObject();
                     var pos = new JSONArray();
                     // Only the x and y of the special cell are output, together with its
                     // background color.
                     pos.Add(formulas.Value.special.coord.x);
                     pos.Add(formulas.Value.special.coord.y);
 
-                    maked.Add("Position", pos);
-                    maked.Add("Color", formulas.Value.special.backgroundColor);
+                    marked.Add("Position", pos);
+                    marked.Add("Color", formulas.Value.special.backgroundColor);
 
-                    sheetInfo.Add("MarkedCell", maked);
+                    sheetInfo.Add("MarkedCell", marked);
 
                     sheetListInfo.Add(sheetInfo);
                 }
