@@ -57,11 +57,11 @@ namespace ValbeVio
             wizard.ProgressChanged += SetInvoiceReadinessStatus;
             pane.VisibleChanged += (sender, e) => { if (pane.Visible) wizard.Scan(); };
             // The lambda captures the variable, not its current value, so when the event fires it
-            // reads whatever handle was last assigned (line 52 or line 58), not the 0 it holds
-            // here.
+            // reads whatever handle was last assigned (just below, or when the pane is shown),
+            // not the 0 it holds here.
             pane.VisibleChanged += (sender, e) => { EInvoicePaneCache[ActiveWindowHandle].WizardError = false; };
             // Assigned before the cache entry is written and before the pane can become visible,
-            // so the handlers above and the key at line 62 agree on the handle.
+            // so the handlers above and the cache key below agree on the handle.
             ActiveWindowHandle = Globals.ThisAddIn.Application.ActiveWindow.Hwnd;
             pane.VisibleChanged += (sender, e) => { EInvoicePaneCache[ActiveWindowHandle].SelectionResizing = false; };
             pane.VisibleChanged += (sender, e) =>

@@ -19,7 +19,7 @@ namespace ValbeVio
 {
     public partial class ThisAddIn : IAlvavexPdfBrewerAddIn, IExcelAddIn, IEInvoiceAddIn
     {
-        public partial class EInvoicePaneHelper
+        public class EInvoicePaneHelper
         {
             public bool FirstTime;
             public bool InvoiceReady;
@@ -43,7 +43,7 @@ namespace ValbeVio
             }
         }
 
-        public partial class ExportAreaHelper
+        public class ExportAreaHelper
         {
             public Excel.Range ExportAreaSelection;
 
@@ -69,11 +69,6 @@ namespace ValbeVio
             public double bottomMargin;
             public double headerMargin;
             public double footerMargin;
-
-            public SheetPageSetup()
-            {
-
-            }
         }
 
         public class FormulaCellCoord
@@ -82,11 +77,6 @@ namespace ValbeVio
             public double y;
             public double width;
             public double height;
-
-            public FormulaCellCoord()
-            {
-
-            }
         }
 
         public class FlagsHelper
@@ -95,22 +85,12 @@ namespace ValbeVio
             public bool formulaCellsMarkUpChecked;
             public bool pageBreaksAndPrintAreaCase;
             public bool sheetAsOnePage;
-
-            public FlagsHelper()
-            {
-
-            }
         }
 
         public class FormulasHelper
         {
             public System.Collections.Generic.List<FormulaHelper> formulasList;
             public SpecialCell special;
-
-            public FormulasHelper()
-            {
-
-            }
         }
 
         public class FormulaHelper
@@ -118,11 +98,6 @@ namespace ValbeVio
             public string address;
             public string formula;
             public FormulaCellCoord coord;
-
-            public FormulaHelper()
-            {
-
-            }
         }
 
         public class SpecialCell
@@ -130,11 +105,6 @@ namespace ValbeVio
             public string address;
             public string backgroundColor;
             public FormulaCellCoord coord;
-
-            public SpecialCell()
-            {
-
-            }
         }
 
         /// <summary>
