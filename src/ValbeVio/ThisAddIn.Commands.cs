@@ -328,10 +328,10 @@ namespace ValbeVio
                                     OpenedActiveSheet = this.Application.ActiveSheet;
 
                                     // As we only set Window height after the file Is opened, we can use this hack to skip first populate event.
-                                    var EInvoicePaneHelper = new EInvoicePaneHelper() { FirstTime = true };
+                                    var paneHelper = new EInvoicePaneHelper() { FirstTime = true };
                                     // The entry is keyed by the new window's Hwnd, so pane state
                                     // belongs to that window and not to the workbook.
-                                    EInvoicePaneCache[this.Application.ActiveWindow.Hwnd] = EInvoicePaneHelper;
+                                    EInvoicePaneCache[this.Application.ActiveWindow.Hwnd] = paneHelper;
                                     OpenedHwnd = this.Application.ActiveWindow.Hwnd;
 
                                     SetupTargetWindow();
