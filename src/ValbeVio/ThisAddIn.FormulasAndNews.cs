@@ -299,7 +299,7 @@ namespace ValbeVio
 
             return Ribbon;
         }
-        private string SnapshotToRTF()
+        private string SnapshotToTempFile()
         {
             // A GUID file name gives each snapshot a unique temp path. The file is not deleted in
             // this method.
